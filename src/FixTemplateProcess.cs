@@ -34,7 +34,7 @@ namespace Com.Ralnolor.PrintOrder
     public class FixTemplatePrintTask
     {
 
-        private static readonly ILog LOG = LogManager.GetLogger<TemplatePrintTask>();
+        private static readonly ILog LOG = LogManager.GetLogger<FixTemplatePrintTask>();
         private readonly string message;
         private readonly string taskName;
         private FixTemplate template;
