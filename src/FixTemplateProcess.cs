@@ -129,7 +129,7 @@ namespace Com.Ralnolor.PrintOrder
                 doc.PrinterSettings = settings;
                 // The paper size is in hundredths of an inch, so 583 x 827 is 5.83 x 8.27 in,
                 // which is A5. It is always forced, whatever paper the template names.
-                doc.PrinterSettings.DefaultPageSettings.PaperSize = new PaperSize("A5", 583, 827);
+                doc.DefaultPageSettings.PaperSize = new PaperSize("A5", 583, 827);
                 // No HasMorePages is set, so each job prints exactly one page.
                 doc.PrintPage += new PrintPageEventHandler(print);
                 doc.Print();
@@ -185,9 +185,7 @@ namespace Com.Ralnolor.PrintOrder
 
             try
             {
-                // Disposing e.Graphics inside the handler leaves PrintDocument with a disposed
-                // object after the page.
-                using (Graphics g = e.Graphics)
+                Graphics g = e.Graphics;
                 {
                     PrintGraphics(g);
                     SetGraphics(g);
