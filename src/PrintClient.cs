@@ -33,8 +33,9 @@ namespace Com.Ralnolor.PrintOrder
 
         public void Connect()
         {
-            LOG.InfoFormat("Connect to {0}", config[Constant.HTTP_URL]);
-            socket.ConnectAsync(new Uri(config[Constant.HTTP_URL]), CancellationToken.None).Wait();
+            string url = config[Constant.HTTP_URL];
+            LOG.InfoFormat("Connect to {0}", url);
+            socket.ConnectAsync(new Uri(url), CancellationToken.None).Wait();
         }
 
         /// <summary>
