@@ -97,7 +97,8 @@ namespace Com.Ralnolor.PrintOrder
         public override void Draw(PageSettings page, PaperSize size, Graphics graphics)
         {
 
-            if (Util.isBlank(content))
+            // A text line without a style has no box to be drawn in.
+            if (Util.isBlank(content) || style == null)
             {
                 return;
             }
@@ -107,8 +108,6 @@ namespace Com.Ralnolor.PrintOrder
             float cWidth = Util.inch2p((size.Width - page.HardMarginX * 2) / 100f, graphics.DpiX);
             float cHeight = Util.inch2p((size.Height - page.HardMarginY * 2) / 100f, graphics.DpiY);
 
-            // style is dereferenced here before the null check on the font line, so a text line
-            // without a style throws.
             float fontSize = Util.p2p(style.fontSize, Util.SRC_DPI, graphics.DpiX);
             float pX = Util.p2p(style.x, Util.SRC_DPI, graphics.DpiX);
             float pY = Util.p2p(style.y, Util.SRC_DPI, graphics.DpiY);
@@ -135,6 +134,8 @@ namespace Com.Ralnolor.PrintOrder
             // height.
             SizeF ws = graphics.MeasureString(content, font, (int)pLineWidth, drawFormat);
             graphics.DrawString(content, font, brush, new RectangleF(pX, pY, pLineWidth, ws.Height), drawFormat);
+            font.Dispose();
+            brush.Dispose();
         }
     }
 
@@ -163,18 +164,12 @@ namespace Com.Ralnolor.PrintOrder
             if (url.StartsWith(Constant.PROTOCOL_PREFIX_DATA))
             {
                 LOG.InfoFormat("Load image data: [{0}]", Constant.PROTOCOL_PREFIX_DATA);
-                using (MemoryStream ms = new MemoryStream(Util.Str2byte(url)))
-                {
-                    image = Image.FromStream(ms);
-                }
+                image = Image.FromStream(new MemoryStream(Util.Str2byte(url)));
             }
             if (url.StartsWith(Constant.PROTOCOL_PREFIX_HTTPS) || url.StartsWith(Constant.PROTOCOL_PREFIX_HTTP))
             {
                 LOG.InfoFormat("Load image data: [{0} {1}]", Constant.PROTOCOL_PREFIX_HTTP, Constant.PROTOCOL_PREFIX_HTTPS);
-                using (MemoryStream ms = new MemoryStream(Util.httpGetByteArray(url, null)))
-                {
-                    image = Image.FromStream(ms);
-                }
+                image = Image.FromStream(new MemoryStream(Util.httpGetByteArray(url, null)));
             }
 
             if (image == null)
@@ -192,6 +187,7 @@ namespace Com.Ralnolor.PrintOrder
             RectangleF destRect = new RectangleF(pX, pY, pWidth2, pHeight2);
             // The whole source image is stretched into the box, so the aspect ratio is not kept.
             graphics.DrawImage(image, destRect, srcRect, GraphicsUnit.Pixel);
+            image.Dispose();
         }
     }
 
@@ -224,6 +220,7 @@ namespace Com.Ralnolor.PrintOrder
             {
                 Font font = new Font(FontFamily.GenericSansSerif, 12, FontStyle.Bold, GraphicsUnit.Pixel);
                 image = BarcodeUtil.CreateBarcode(text, font, (int)pWidth2, (int)pHeight2);
+                font.Dispose();
             }
             else if ("2".Equals(type))
             {
@@ -240,6 +237,7 @@ namespace Com.Ralnolor.PrintOrder
             graphics.Clip = new Region(rect);
             RectangleF srcRect = new RectangleF(0, 0, image.Width, image.Height);
             graphics.DrawImage(image, rect, srcRect, GraphicsUnit.Pixel);
+            image.Dispose();
         }
     }
 
@@ -266,6 +264,7 @@ namespace Com.Ralnolor.PrintOrder
             LOG.InfoFormat("线 [{0}] [{1}] [{2}] [{3}]", pX, pY, pWidth2, pHeight2);
             graphics.ResetClip();
             graphics.FillRectangle(brush, pX, pY, pWidth2, pHeight2);
+            brush.Dispose();
         }
     }
 

@@ -102,7 +102,8 @@ namespace Com.Ralnolor.PrintOrder
         }
 
         /// <summary>
-        /// Runs on a thread pool thread, so exceptions from Print are not caught here.
+        /// Runs on a thread pool thread, so an error while printing (such as an unknown printer) is
+        /// caught and logged here.
         /// </summary>
         public void exec(object param)
         {
@@ -117,25 +118,32 @@ namespace Com.Ralnolor.PrintOrder
                 return;
             }
 
-            LOG.InfoFormat("2.设置打印参数");
-            PrinterSettings settings = new PrinterSettings();
-            settings.PrinterName = template.PrinterName;
-
-            LOG.InfoFormat("3.准备打印");
-            using (PrintDocument doc = new PrintDocument())
+            try
             {
-                // 设置其他打印参数
-                doc.DocumentName = taskName;
-                doc.PrinterSettings = settings;
-                // The paper size is in hundredths of an inch, so 583 x 827 is 5.83 x 8.27 in,
-                // which is A5. It is always forced, whatever paper the template names.
-                doc.DefaultPageSettings.PaperSize = new PaperSize("A5", 583, 827);
-                // No HasMorePages is set, so each job prints exactly one page.
-                doc.PrintPage += new PrintPageEventHandler(print);
-                doc.Print();
-            }
+                LOG.InfoFormat("2.设置打印参数");
+                PrinterSettings settings = new PrinterSettings();
+                settings.PrinterName = template.PrinterName;
 
-            LOG.InfoFormat("4.打印完成");
+                LOG.InfoFormat("3.准备打印");
+                using (PrintDocument doc = new PrintDocument())
+                {
+                    // 设置其他打印参数
+                    doc.DocumentName = taskName;
+                    doc.PrinterSettings = settings;
+                    // The paper size is in hundredths of an inch, so 583 x 827 is 5.83 x 8.27 in,
+                    // which is A5. It is always forced, whatever paper the template names.
+                    doc.DefaultPageSettings.PaperSize = new PaperSize("A5", 583, 827);
+                    // No HasMorePages is set, so each job prints exactly one page.
+                    doc.PrintPage += new PrintPageEventHandler(print);
+                    doc.Print();
+                }
+
+                LOG.InfoFormat("4.打印完成");
+            }
+            catch (Exception e)
+            {
+                LOG.Error(e.Message, e);
+            }
         }
 
         private void PrintPointerInfo(PageSettings page)

@@ -45,12 +45,13 @@ namespace Com.Ralnolor.PrintOrder.Tests
         }
 
         [Fact]
-        public void NothingToPrint_SendsNoJob()
+        public void NothingToPrintOrUnknownPrinter_SendsNoJob()
         {
             int jobs = Jobs();
             Exec(@"{""data"":{""printerName"":""PDF"",""lines"":[]}}");
             Exec(@"{""data"":{""printerName"":""PDF"",""lines"":[{""lineType"":9}]}}");
             Exec(@"{""type"":""fix_template_print""}");
+            Exec(@"{""data"":{""printerName"":""NoSuchPrinter"",""lines"":[{""lineType"":4}]}}");
             Assert.Equal(jobs, Jobs());
         }
 
