@@ -146,7 +146,7 @@ namespace Com.Ralnolor.PrintOrder
             }
         }
 
-        private void PrintPointerInfo(PageSettings page)
+        private void PrintPageSettings(PageSettings page)
         {
             LOG.InfoFormat("       PageSettings.Bounds(1/100 in): {0}", page.Bounds.ToString());
             LOG.InfoFormat("         PageSettings.Color(是否彩色): {0}", page.Color);
@@ -189,7 +189,7 @@ namespace Com.Ralnolor.PrintOrder
             // 得到打印对象
             PrintDocument doc = (PrintDocument)sender;
             PageSettings page = e.PageSettings;
-            PrintPointerInfo(e.PageSettings);
+            PrintPageSettings(e.PageSettings);
 
             try
             {
