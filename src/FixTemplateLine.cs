@@ -156,8 +156,8 @@ namespace Com.Ralnolor.PrintOrder
             float cHeight = Util.inch2p((size.Height - page.HardMarginY * 2) / 100f, graphics.DpiY);
             float pX = Util.p2p(style.x, Util.SRC_DPI, graphics.DpiX);
             float pY = Util.p2p(style.y, Util.SRC_DPI, graphics.DpiY);
-            float pWidth2 = Util.p2p(style.width, Util.SRC_DPI, graphics.DpiX);
-            float pHeight2 = Util.p2p(style.height, Util.SRC_DPI, graphics.DpiY);
+            float pLineWidth = Util.p2p(style.width, Util.SRC_DPI, graphics.DpiX);
+            float pLineHeight = Util.p2p(style.height, Util.SRC_DPI, graphics.DpiY);
             Image image = null;
             // A data URI and an http or https URL are both checked, and a url matching neither
             // leaves image null.
@@ -180,11 +180,11 @@ namespace Com.Ralnolor.PrintOrder
             }
 
             graphics.ResetClip();
-            LOG.InfoFormat("文本 [{0}] [{1}] [{2}] [{3}]", pX, pY, pWidth2, pHeight2);
-            RectangleF rect = new RectangleF(pX, pY, pWidth2, pHeight2);
+            LOG.InfoFormat("文本 [{0}] [{1}] [{2}] [{3}]", pX, pY, pLineWidth, pLineHeight);
+            RectangleF rect = new RectangleF(pX, pY, pLineWidth, pLineHeight);
             graphics.Clip = new Region(rect);
             RectangleF srcRect = new RectangleF(0, 0, image.Width, image.Height);
-            RectangleF destRect = new RectangleF(pX, pY, pWidth2, pHeight2);
+            RectangleF destRect = new RectangleF(pX, pY, pLineWidth, pLineHeight);
             // The whole source image is stretched into the box, so the aspect ratio is not kept.
             graphics.DrawImage(image, destRect, srcRect, GraphicsUnit.Pixel);
             image.Dispose();
@@ -210,8 +210,8 @@ namespace Com.Ralnolor.PrintOrder
             float cHeight = Util.inch2p((size.Height - page.HardMarginY * 2) / 100f, graphics.DpiY);
             float pX = Util.p2p(style.x, Util.SRC_DPI, graphics.DpiX);
             float pY = Util.p2p(style.y, Util.SRC_DPI, graphics.DpiY);
-            float pWidth2 = Util.p2p(style.width, Util.SRC_DPI, graphics.DpiX);
-            float pHeight2 = Util.p2p(style.height, Util.SRC_DPI, graphics.DpiY);
+            float pLineWidth = Util.p2p(style.width, Util.SRC_DPI, graphics.DpiX);
+            float pLineHeight = Util.p2p(style.height, Util.SRC_DPI, graphics.DpiY);
 
             Image image = null;
             // type "1" is a 1D barcode with a 12-pixel caption font, and "2" is a 2D code. The
@@ -219,21 +219,21 @@ namespace Com.Ralnolor.PrintOrder
             if ("1".Equals(type))
             {
                 Font font = new Font(FontFamily.GenericSansSerif, 12, FontStyle.Bold, GraphicsUnit.Pixel);
-                image = BarcodeUtil.CreateBarcode(text, font, (int)pWidth2, (int)pHeight2);
+                image = BarcodeUtil.CreateBarcode(text, font, (int)pLineWidth, (int)pLineHeight);
                 font.Dispose();
             }
             else if ("2".Equals(type))
             {
-                image = BarcodeUtil.CreateBarcode(text, (int)pWidth2, (int)pHeight2);
+                image = BarcodeUtil.CreateBarcode(text, (int)pLineWidth, (int)pLineHeight);
             }
             else
             {
                 LOG.InfoFormat("不支持的区域类型: {0}", type);
                 return;
             }
-            LOG.InfoFormat("image size: {0} {1} area size: {2} {3} point: {4} {5}", image.Width, image.Height, pWidth2, pHeight2, pX, pY);
+            LOG.InfoFormat("image size: {0} {1} area size: {2} {3} point: {4} {5}", image.Width, image.Height, pLineWidth, pLineHeight, pX, pY);
             graphics.ResetClip();
-            RectangleF rect = new RectangleF(pX, pY, pWidth2, pHeight2);
+            RectangleF rect = new RectangleF(pX, pY, pLineWidth, pLineHeight);
             graphics.Clip = new Region(rect);
             RectangleF srcRect = new RectangleF(0, 0, image.Width, image.Height);
             graphics.DrawImage(image, rect, srcRect, GraphicsUnit.Pixel);
@@ -257,13 +257,13 @@ namespace Com.Ralnolor.PrintOrder
             float cHeight = Util.inch2p((size.Height - page.HardMarginY * 2) / 100f, graphics.DpiY);
             float pX = Util.p2p(style.x, Util.SRC_DPI, graphics.DpiX);
             float pY = Util.p2p(style.y, Util.SRC_DPI, graphics.DpiY);
-            float pWidth2 = Util.p2p(style.width, Util.SRC_DPI, graphics.DpiX);
-            float pHeight2 = Util.p2p(style.height, Util.SRC_DPI, graphics.DpiY);
+            float pLineWidth = Util.p2p(style.width, Util.SRC_DPI, graphics.DpiX);
+            float pLineHeight = Util.p2p(style.height, Util.SRC_DPI, graphics.DpiY);
 
             SolidBrush brush = new SolidBrush(Color.Black);
-            LOG.InfoFormat("线 [{0}] [{1}] [{2}] [{3}]", pX, pY, pWidth2, pHeight2);
+            LOG.InfoFormat("线 [{0}] [{1}] [{2}] [{3}]", pX, pY, pLineWidth, pLineHeight);
             graphics.ResetClip();
-            graphics.FillRectangle(brush, pX, pY, pWidth2, pHeight2);
+            graphics.FillRectangle(brush, pX, pY, pLineWidth, pLineHeight);
             brush.Dispose();
         }
     }
