@@ -98,19 +98,19 @@ namespace Com.Ralnolor.PrintOrder
                         }
                     }
 
-                    PrinterSettings.PrinterResolutionCollection rs = printerSettings.PrinterResolutions;
-                    if (rs != null && rs.Count > 0)
+                    PrinterSettings.PrinterResolutionCollection resolutions = printerSettings.PrinterResolutions;
+                    if (resolutions != null && resolutions.Count > 0)
                     {
-                        foreach (PrinterResolution size in rs)
+                        foreach (PrinterResolution resolution in resolutions)
                         {
                             // The resolution with the largest X value wins, and dpiY comes from
                             // that same entry. Non-positive entries, such as draft-mode values,
                             // never replace the starting 0.
-                            if (size.X > printerInfo.dpi)
+                            if (resolution.X > printerInfo.dpi)
                             {
-                                printerInfo.dpi = size.X;
-                                printerInfo.dpiX = size.X;
-                                printerInfo.dpiY = size.Y;
+                                printerInfo.dpi = resolution.X;
+                                printerInfo.dpiX = resolution.X;
+                                printerInfo.dpiY = resolution.Y;
                             }
                         }
                     }
