@@ -184,9 +184,8 @@ namespace Com.Ralnolor.PrintOrder
             RectangleF rect = new RectangleF(pX, pY, pLineWidth, pLineHeight);
             graphics.Clip = new Region(rect);
             RectangleF srcRect = new RectangleF(0, 0, image.Width, image.Height);
-            RectangleF destRect = new RectangleF(pX, pY, pLineWidth, pLineHeight);
             // The whole source image is stretched into the box, so the aspect ratio is not kept.
-            graphics.DrawImage(image, destRect, srcRect, GraphicsUnit.Pixel);
+            graphics.DrawImage(image, rect, srcRect, GraphicsUnit.Pixel);
             image.Dispose();
         }
     }

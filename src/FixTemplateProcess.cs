@@ -186,8 +186,6 @@ namespace Com.Ralnolor.PrintOrder
         // 打印页面函数
         private void print(object sender, PrintPageEventArgs e)
         {
-            // 得到打印对象
-            PrintDocument doc = (PrintDocument)sender;
             PageSettings page = e.PageSettings;
             PrintPageSettings(e.PageSettings);
 
