@@ -192,24 +192,21 @@ namespace Com.Ralnolor.PrintOrder
             try
             {
                 Graphics g = e.Graphics;
+                PrintGraphics(g);
+                SetGraphics(g);
+
+                // The same check as in exec, kept so the handler never indexes a null array.
+                if (template == null || template.Lines == null || template.Lines.Length == 0)
                 {
-                    PrintGraphics(g);
-                    SetGraphics(g);
+                    return;
+                }
 
-                    // The same check as in exec, kept so the handler never indexes a null array.
-                    if (template == null || template.Lines == null || template.Lines.Length == 0)
-                    {
-                        return;
-                    }
-
-                    for (int i = 0; i < template.Lines.Length; i++)
-                    {
-                        FixTemplateLine line = template.Lines[i];
-                        LOG.InfoFormat("打印[{0}]行", i);
-                        // Lines are drawn in array order, and each one resets the clip it needs.
-                        line.Draw(page, page.PaperSize, g);
-                    }
-
+                for (int i = 0; i < template.Lines.Length; i++)
+                {
+                    FixTemplateLine line = template.Lines[i];
+                    LOG.InfoFormat("打印[{0}]行", i);
+                    // Lines are drawn in array order, and each one resets the clip it needs.
+                    line.Draw(page, page.PaperSize, g);
                 }
             }
             catch (Exception ex)
