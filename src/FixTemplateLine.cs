@@ -102,11 +102,6 @@ namespace Com.Ralnolor.PrintOrder
             {
                 return;
             }
-            // pWidth, pHeight, cWidth and cHeight are computed but not used for placement.
-            float pWidth = Util.inch2p(size.Width / 100f, graphics.DpiX);
-            float pHeight = Util.inch2p(size.Height / 100f, graphics.DpiY);
-            float cWidth = Util.inch2p((size.Width - page.HardMarginX * 2) / 100f, graphics.DpiX);
-            float cHeight = Util.inch2p((size.Height - page.HardMarginY * 2) / 100f, graphics.DpiY);
 
             float fontSize = Util.p2p(style.fontSize, Util.SRC_DPI, graphics.DpiX);
             float pX = Util.p2p(style.x, Util.SRC_DPI, graphics.DpiX);
@@ -150,10 +145,6 @@ namespace Com.Ralnolor.PrintOrder
             {
                 return;
             }
-            float pWidth = Util.inch2p(size.Width / 100f, graphics.DpiX);
-            float pHeight = Util.inch2p(size.Height / 100f, graphics.DpiY);
-            float cWidth = Util.inch2p((size.Width - page.HardMarginX * 2) / 100f, graphics.DpiX);
-            float cHeight = Util.inch2p((size.Height - page.HardMarginY * 2) / 100f, graphics.DpiY);
             float pX = Util.p2p(style.x, Util.SRC_DPI, graphics.DpiX);
             float pY = Util.p2p(style.y, Util.SRC_DPI, graphics.DpiY);
             float pLineWidth = Util.p2p(style.width, Util.SRC_DPI, graphics.DpiX);
@@ -203,10 +194,6 @@ namespace Com.Ralnolor.PrintOrder
             {
                 return;
             }
-            float pWidth = Util.inch2p(size.Width / 100f, graphics.DpiX);
-            float pHeight = Util.inch2p(size.Height / 100f, graphics.DpiY);
-            float cWidth = Util.inch2p((size.Width - page.HardMarginX * 2) / 100f, graphics.DpiX);
-            float cHeight = Util.inch2p((size.Height - page.HardMarginY * 2) / 100f, graphics.DpiY);
             float pX = Util.p2p(style.x, Util.SRC_DPI, graphics.DpiX);
             float pY = Util.p2p(style.y, Util.SRC_DPI, graphics.DpiY);
             float pLineWidth = Util.p2p(style.width, Util.SRC_DPI, graphics.DpiX);
@@ -250,10 +237,6 @@ namespace Com.Ralnolor.PrintOrder
 
         public override void Draw(PageSettings page, PaperSize size, Graphics graphics)
         {
-            float pWidth = Util.inch2p(size.Width / 100f, graphics.DpiX);
-            float pHeight = Util.inch2p(size.Height / 100f, graphics.DpiY);
-            float cWidth = Util.inch2p((size.Width - page.HardMarginX * 2) / 100f, graphics.DpiX);
-            float cHeight = Util.inch2p((size.Height - page.HardMarginY * 2) / 100f, graphics.DpiY);
             float pX = Util.p2p(style.x, Util.SRC_DPI, graphics.DpiX);
             float pY = Util.p2p(style.y, Util.SRC_DPI, graphics.DpiY);
             float pLineWidth = Util.p2p(style.width, Util.SRC_DPI, graphics.DpiX);

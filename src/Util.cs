@@ -24,11 +24,6 @@ namespace Com.Ralnolor.Common
             return !isBlank(str);
         }
 
-        public static float inch2p(float inches, float dpi)
-        {
-            return inches * dpi;
-        }
-
         /// <summary>
         /// Converts a length in pixels at srcDpi to pixels at dstDpi.
         /// </summary>
