@@ -83,7 +83,7 @@ namespace Com.Ralnolor.PrintOrder.Tests
             StartAnnounced();
             server.Send("{\"type\":\"get_printer_info\",\"requestId\":\"42\"}");
             JObject reply = JObject.Parse(server.Next());
-            Assert.Equal("printer_list", (string)reply["type"]);
+            Assert.Equal(Constant.PRINTER_LIST, (string)reply["type"]);
             Assert.Equal("5", (string)reply["messageType"]);
             Assert.Equal("42", (string)reply["requestId"]);
             JToken pdf = Assert.Single(reply["data"]["printerInfos"], p => (string)p["printerName"] == "PDF");

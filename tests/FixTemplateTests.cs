@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
+using Com.Ralnolor.Common;
 using ZXing;
 using Xunit;
 
@@ -158,7 +159,7 @@ namespace Com.Ralnolor.PrintOrder.Tests
         private static Bitmap Draw(FixTemplateLine line)
         {
             Bitmap bitmap = new Bitmap(400, 400);
-            bitmap.SetResolution(96, 96);
+            bitmap.SetResolution(Util.SRC_DPI, Util.SRC_DPI);
             using (Graphics g = Graphics.FromImage(bitmap))
             {
                 g.Clear(Color.White);
