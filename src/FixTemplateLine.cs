@@ -109,7 +109,7 @@ namespace Com.Ralnolor.PrintOrder
             float pLineWidth = Util.p2p(style.width, Util.SRC_DPI, graphics.DpiX);
             float pLineHeight = Util.p2p(style.height, Util.SRC_DPI, graphics.DpiY);
             // The font size is in pixels because the graphics PageUnit is Pixel.
-            Font font = style != null && !string.IsNullOrEmpty(style.fontName) ? new Font(style.fontName.Trim(), fontSize, FontStyle.Regular, GraphicsUnit.Pixel) : new Font(FontFamily.GenericSansSerif, fontSize, FontStyle.Regular, GraphicsUnit.Pixel);
+            Font font = !string.IsNullOrEmpty(style.fontName) ? new Font(style.fontName.Trim(), fontSize, FontStyle.Regular, GraphicsUnit.Pixel) : new Font(FontFamily.GenericSansSerif, fontSize, FontStyle.Regular, GraphicsUnit.Pixel);
             SizeF sf = graphics.MeasureString(content, font);
             LOG.InfoFormat("文本宽度和高度 [{0}] [{1}]", sf.Width, sf.Height);
 
@@ -120,7 +120,7 @@ namespace Com.Ralnolor.PrintOrder
             // 自动折行
             StringFormat drawFormat = new StringFormat();
             // textAlign 0 or 1 aligns left, 2 centres, and anything higher aligns right.
-            drawFormat.Alignment = style == null || style.textAlign <= 1 ? StringAlignment.Near : style.textAlign == 2 ? StringAlignment.Center : StringAlignment.Far;
+            drawFormat.Alignment = style.textAlign <= 1 ? StringAlignment.Near : style.textAlign == 2 ? StringAlignment.Center : StringAlignment.Far;
             drawFormat.FormatFlags = StringFormatFlags.LineLimit;
             drawFormat.LineAlignment = StringAlignment.Near;
             drawFormat.Trimming = StringTrimming.None;
